@@ -250,7 +250,7 @@ namespace Android.App
             foreach (Notification n in Notifications.Shown)
             {
                 s.AppendLine("notification: icon " + NameOf("drawable", n.Icon));
-                foreach (View v in n.ContentView.views) s.AppendLine("  " + v);
+                foreach (View v in n.ContentView.Views) s.AppendLine("  " + v);
             }
             s.AppendLine("services: " + string.Join(", ", services.Keys.Select(t => t.Name)));
             return s.ToString();

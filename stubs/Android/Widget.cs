@@ -113,15 +113,16 @@ namespace Android.Widget
 
     public class RemoteViews : Java.Lang.Object
     {
-        internal readonly List<View> views;
+        /// <summary>The views of the layout, for the host's part.</summary>
+        public readonly List<View> Views;
 
-        public RemoteViews(string packageName, int layoutId) { views = Host.Inflate(layoutId); }
+        public RemoteViews(string packageName, int layoutId) { Views = Host.Inflate(layoutId); }
 
-        public void SetTextViewText(int viewId, string text) { views.OfType<TextView>().First(v => v.Id == viewId).Text = text; }
+        public void SetTextViewText(int viewId, string text) { Views.OfType<TextView>().First(v => v.Id == viewId).Text = text; }
 
         public void SetProgressBar(int viewId, int max, int progress, bool indeterminate)
         {
-            ProgressBar bar = views.OfType<ProgressBar>().First(v => v.Id == viewId);
+            ProgressBar bar = Views.OfType<ProgressBar>().First(v => v.Id == viewId);
             bar.Max = max;
             bar.Progress = progress;
         }
