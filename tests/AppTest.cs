@@ -42,8 +42,11 @@ public abstract class AppTest : IDisposable
     {
         Host.Reset();
         Dongle.Unplug();
-        // Every main screen adds a port test handler to this static event.
+        // The app's static state starts as in a new process: every main screen adds a port test
+        // handler, and the receiver and the service keep the last service and dongle state.
         typeof(HDServer).GetField("PortTestResult", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        typeof(DorveLix.UsbReceiver).GetField("theservice", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        typeof(DorveLix.BrabeZa).GetField("usb_attached", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
         // The USB read thread never ends; in the background it lets the test run exit.
         var usbThread = (Thread)typeof(USBHIDLink).GetField("myThread", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
         if (usbThread != null) usbThread.IsBackground = true;

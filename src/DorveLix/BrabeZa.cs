@@ -230,6 +230,7 @@ namespace DorveLix
                     {
                         Globals.usbHidLink.InitRF();
                         Globals.usbHidLink.BeginAsyncRead();
+                        usb_attached = true;
                     }
             }
             
