@@ -36,6 +36,15 @@ public abstract class AppTest : IDisposable
         get { return ((ActivityManager)Application.Context.GetSystemService(Android.Content.Context.ActivityService)).GetRunningServices(10).Count > 0; }
     }
 
+    /// <summary>A dongle report carrying one packet: byte 0 = 1, bytes 1..40 the packet.</summary>
+    protected static byte[] Report(params byte[] packet)
+    {
+        var report = new byte[41];
+        report[0] = 1;
+        Array.Copy(packet, 0, report, 1, packet.Length);
+        return report;
+    }
+
     protected static Activity Launch() { return Host.Launch(typeof(DorveLix.MainActivity).Assembly); }
 
     public virtual void Dispose()

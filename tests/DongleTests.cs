@@ -18,18 +18,10 @@ public class DongleTests : AppTest
         Host.Type("port", port.ToString());
         Host.Tap("StartButton");
         Peer client = Peer.Connect(port);
+        client.Expect("RFCH");
         client.Send("HELLO");
-        client.Expect("_DONGLE_");
+        client.Expect("_DONGLE_");   // authenticated: broadcasts reach the client from now on
         return client;
-    }
-
-    /// <summary>A dongle report carrying one packet: byte 0 = 1, bytes 1..40 the packet.</summary>
-    static byte[] Report(params byte[] packet)
-    {
-        var report = new byte[41];
-        report[0] = 1;
-        Array.Copy(packet, 0, report, 1, packet.Length);
-        return report;
     }
 
     static string Hex(byte[] report) { return BitConverter.ToString(report); }
@@ -116,7 +108,6 @@ public class DongleTests : AppTest
         Dongle.Attach(true);
         using (Peer client = StartWithClient(8135))
         {
-            client.Expect("_DONGLE_INSERTED");
             lock (Dongle.Written) Dongle.Written.Clear();
             client.Send("IDLEMODE_SENDBYTES 2 5 100 0 AA-BB");
             Assert.Equal("IDLEMODE_TRYSENDBYTES 5 1", client.Expect("IDLEMODE_TRYSENDBYTES"));
@@ -151,7 +142,6 @@ public class DongleTests : AppTest
         Dongle.Attach(true);
         using (Peer client = StartWithClient(8136))
         {
-            client.Expect("_DONGLE_INSERTED");
             lock (Dongle.Written) Dongle.Written.Clear();
             client.Send("LIVEMODE_SENDBYTES 2 7 100 CC");
             Assert.Equal("LIVEMODE_TRYSENDBYTES 7 1", client.Expect("LIVEMODE_TRYSENDBYTES"));

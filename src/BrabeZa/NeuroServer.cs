@@ -90,6 +90,10 @@ namespace BrabeZa
                 nasal_l_last = nasalT;
                 nasalT += nasal_l_add;
             }
+            else
+            {
+                nasal_l_last = nasalT;
+            }
 
 
 
@@ -109,6 +113,10 @@ namespace BrabeZa
 
                 oxy_ir_ac_last = PPG;
                 PPG += oxy_ir_ac_add;
+            }
+            else
+            {
+                oxy_ir_ac_last = PPG;
             }
 
             if (oxy_counter == 0)
@@ -286,7 +294,7 @@ namespace BrabeZa
 
             // Fixed general header section. Its last field is the signal count, padded to 4
             // characters.
-            string s = "0       58/12/2018 10:58:14                                                             Startdate 12-Jan-2018 [SeldaRel]                                               12.01.1810.58.15512                                                -1       1       " + datarecords.Length.ToString().PadRight(4, ' ');
+            string s = "0       58/12/2018 10:58:14                                                             Startdate 12-Jan-2018 [SeldaRel]                                                12.01.1810.58.15512                                                 -1      1       " + datarecords.Length.ToString().PadRight(4, ' ');
 
             // EDF stores each field for all signals consecutively, not signal by signal, so these
             // loops must keep this field order.
