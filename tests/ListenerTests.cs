@@ -43,6 +43,27 @@ public class ListenerTests : AppTest
         Assert.False(ServiceRuns);
     }
 
+    static bool Listening(int port)
+    {
+        try { new TcpClient("127.0.0.1", port).Close(); return true; }
+        catch (SocketException) { return false; }
+    }
+
+    [Fact]
+    public void J5_TestPortsColoursEachPortByThePortalsAnswer()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 8080);
+        listener.Start();
+        StartListener(8128);
+        Host.Tap("TestPortsButton");
+        foreach (int port in new[] { 80, 8080, 443, 22, 21, 25 })
+        {
+            string colour = Listening(port) ? "#00FF00" : "#FF0000";
+            Eventually(() => Host.View("port" + port).Background == colour, "port" + port + " " + colour);
+        }
+        listener.Stop();
+    }
+
     [Fact]
     public void J7_WhileTheServiceRunsBackLeavesAndLaunchReopensTheRunningMode()
     {
