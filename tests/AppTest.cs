@@ -29,6 +29,9 @@ public abstract class AppTest : IDisposable
         Environment.SetEnvironmentVariable("no_proxy", "127.0.0.1,localhost");
         Environment.SetEnvironmentVariable("UPNP_SSDP_ENDPOINT", SsdpEndPoint);
         Network = new NetworkStandIn(PortalPort, SsdpEndPoint);
+        // The servers of earlier tests keep their timers on the thread pool; more threads from the
+        // start keep the app's UPnP and web tasks from waiting behind them.
+        ThreadPool.SetMinThreads(32, 32);
     }
 
     protected static bool ServiceRuns

@@ -49,6 +49,7 @@ public class NetworkStandIn : IDisposable
 
     static void Main(string[] args)
     {
+        Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
         int port = args.Length > 0 ? int.Parse(args[0]) : 8911;
         string ssdp = args.Length > 1 ? args[1] : "127.0.0.1:1900";
         new NetworkStandIn(port, ssdp);
@@ -100,6 +101,7 @@ public class NetworkStandIn : IDisposable
         {
             NetworkStream stream = client.GetStream();
             string[] head = ReadHead(stream).Split(new[] { "\r\n" }, StringSplitOptions.None);
+            if (head[0].Split(' ').Length < 2) return;   // closed before a request
             var headers = head.Skip(1).Where(h => h.Contains(":")).ToDictionary(
                 h => h.Substring(0, h.IndexOf(':')).Trim().ToUpperInvariant(), h => h.Substring(h.IndexOf(':') + 1).Trim());
             string length;

@@ -163,6 +163,7 @@ namespace Open.Nat
             var request = (HttpWebRequest)WebRequest.Create(control);
             request.Proxy = null;
             request.Method = "POST";
+            request.ServicePoint.Expect100Continue = false;
             request.ContentType = "text/xml; charset=\"utf-8\"";
             request.Headers.Add("SOAPACTION", "\"" + ServiceType + "#" + action + "\"");
             byte[] data = Encoding.UTF8.GetBytes(envelope);
