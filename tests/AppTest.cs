@@ -50,6 +50,15 @@ public abstract class AppTest : IDisposable
 
     protected static Activity Launch() { return Host.Launch(typeof(DorveLix.MainActivity).Assembly); }
 
+    /// <summary>From the main screen: the listener screen, the port, the NAT checkbox, Start.</summary>
+    protected static void StartListener(int port, bool nat = false)
+    {
+        Host.Tap("RNCbutton");
+        Host.Type("port", port.ToString());
+        if (nat != DorveLix.Globals.checkBoxNat) Host.Tap("checkBoxNat");
+        Host.Tap("StartButton");
+    }
+
     public virtual void Dispose()
     {
         Host.Reset();

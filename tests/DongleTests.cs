@@ -14,9 +14,7 @@ public class DongleTests : AppTest
 
     static Peer StartWithClient(int port)
     {
-        Host.Tap("RNCbutton");
-        Host.Type("port", port.ToString());
-        Host.Tap("StartButton");
+        StartListener(port);
         Peer client = Peer.Connect(port);
         client.Expect("RFCH");
         client.Send("HELLO");

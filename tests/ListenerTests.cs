@@ -11,13 +11,7 @@ using Xunit;
 
 public class ListenerTests : AppTest
 {
-    static void StartListener(int port)
-    {
-        Launch();
-        Host.Tap("RNCbutton");
-        Host.Type("port", port.ToString());
-        Host.Tap("StartButton");
-    }
+    public ListenerTests() { Launch(); }
 
     [Fact]
     public void J3_StartListensHelloAuthenticatesStopClosesThePort()
@@ -142,7 +136,6 @@ public class ListenerTests : AppTest
     [Fact]
     public void J16_ConnectCallbackSendsUpnpOrAsksForTheServer()
     {
-        Launch();
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;

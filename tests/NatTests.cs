@@ -5,14 +5,7 @@ using Xunit;
 
 public class NatTests : AppTest
 {
-    static void StartListenerWithNat(int port)
-    {
-        Launch();
-        Host.Tap("RNCbutton");
-        Host.Type("port", port.ToString());
-        if (!DorveLix.Globals.checkBoxNat) Host.Tap("checkBoxNat");
-        Host.Tap("StartButton");
-    }
+    public NatTests() { Launch(); }
 
     static string[] Mappings()
     {
@@ -26,7 +19,7 @@ public class NatTests : AppTest
         System.Threading.Thread.Sleep(2000);
         lock (Network.Mappings)
             Network.Mappings.Add(new NetworkStandIn.Mapping { ExternalPort = 9999, Protocol = "TCP", InternalClient = "127.0.0.1", InternalPort = 9999, Description = "Other" });
-        StartListenerWithNat(8129);
+        StartListener(8129, true);
         string[] expected = new[] { 80, 8080, 443, 22, 21, 25 }
             .Select(p => "TCP " + p + " -> 127.0.0.1:8129 \"HypnoServer\"")
             .Concat(new[] { "TCP 9999 -> 127.0.0.1:9999 \"Other\"" }).OrderBy(m => m).ToArray();
@@ -42,7 +35,7 @@ public class NatTests : AppTest
         Environment.SetEnvironmentVariable("UPNP_SSDP_ENDPOINT", "127.0.0.1:11901");
         try
         {
-            StartListenerWithNat(8130);
+            StartListener(8130, true);
             using (Peer client = Peer.Connect(8130)) client.Expect("RFCH");
             Host.Tap("StopButton");
             Assert.False(ServiceRuns);

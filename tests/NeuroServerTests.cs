@@ -48,9 +48,7 @@ public class NeuroServerTests : AppTest
     {
         Launch();
         Dongle.Attach(true);
-        Android.App.Host.Tap("RNCbutton");
-        Android.App.Host.Type("port", "8141");
-        Android.App.Host.Tap("StartButton");
+        StartListener(8141);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         Assert.True(Globals.server.AddOutboundSocket("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, true));
