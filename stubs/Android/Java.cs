@@ -15,11 +15,8 @@ namespace Java.Nio
 
     public class ByteBuffer : Java.Lang.Object
     {
-        readonly byte[] array;
-
-        ByteBuffer(int capacity) { array = new byte[capacity]; }
-
-        public static ByteBuffer Allocate(int capacity) { return new ByteBuffer(capacity); }
+        /// <summary>USBHIDLink allocates its read buffer but never reads or writes it.</summary>
+        public static ByteBuffer Allocate(int capacity) { return new ByteBuffer(); }
 
         public ByteBuffer Order(ByteOrder order) { return this; }
     }
