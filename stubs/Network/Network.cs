@@ -139,8 +139,11 @@ public class NetworkStandIn : IDisposable
                 answer = "not found";
             }
             byte[] data = Encoding.UTF8.GetBytes(answer);
+            // Mono's web client asks a proxy for Proxy-Connection: keep-alive and reads the answer's
+            // Proxy-Connection, not Connection; without a close there, it may send a queued request
+            // on this connection after it is closed, and that request fails.
             byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + (status == 200 ? " OK" : " Error") + "\r\nContent-Type: " + type
-                + "\r\nContent-Length: " + data.Length + "\r\nConnection: close\r\n\r\n");
+                + "\r\nContent-Length: " + data.Length + "\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n");
             stream.Write(reply, 0, reply.Length);
             stream.Write(data, 0, data.Length);
         }
