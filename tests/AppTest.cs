@@ -63,10 +63,9 @@ public abstract class AppTest : IDisposable
     {
         Host.Reset();
         Dongle.Unplug();
-        // The app's static state starts as in a new process: every main screen adds a port test
-        // handler, and the receiver and the service keep the last service and dongle state.
+        // The app's static state starts as in a new process: activities closed here keep their
+        // port test handler, and the service keeps the last dongle state.
         typeof(HDServer).GetField("PortTestResult", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-        typeof(DorveLix.UsbReceiver).GetField("theservice", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         typeof(DorveLix.BrabeZa).GetField("usb_attached", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
         // The USB read thread never ends; in the background it lets the test run exit.
         var usbThread = (Thread)typeof(USBHIDLink).GetField("myThread", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);

@@ -42,6 +42,8 @@ public class DongleTests : AppTest
             Dongle.Detach();
             client.Expect("_DONGLE_REMOVED");
         }
+        Host.Tap("StopButton");
+        Dongle.Attach(true);   // reaches no stopped service
     }
 
     [Fact]

@@ -35,6 +35,14 @@ public class ListenerTests : AppTest
     {
         StartListener(100);
         Assert.False(ServiceRuns);
+        foreach (string port in new[] { "70000", "" })
+        {
+            Host.Back();
+            Host.Tap("RNCbutton");
+            Host.Type("port", port);
+            Host.Tap("StartButton");
+            Assert.False(ServiceRuns);
+        }
     }
 
     static bool Listening(int port)

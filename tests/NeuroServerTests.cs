@@ -59,7 +59,9 @@ public class NeuroServerTests : AppTest
             Dongle.Send(Report(0));
             Dongle.Send(Report(1));
             Assert.StartsWith("! 1 6 ", neuroServer.Expect("!"));
-            Assert.StartsWith("! 2 6 ", neuroServer.Expect("!"));
+            string line = neuroServer.Expect("!");
+            Assert.StartsWith("! 2 6 ", line);
+            Assert.Equal(3 + 6, line.Split(' ').Length);   // six values for the six signals
         }
         listener.Stop();
     }

@@ -44,5 +44,10 @@ public class OutgoingTests : AppTest
         listener.Stop();
         Connect(port);
         Assert.False(ServiceRuns);
+        Host.Back();
+        Host.Tap("MNCbutton");
+        Host.Type("port", "");
+        Host.Tap("ConnectButton");
+        Assert.False(ServiceRuns);
     }
 }

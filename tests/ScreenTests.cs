@@ -1,3 +1,5 @@
+using System;
+using System.Reflection;
 using Android.App;
 using Android.Widget;
 using BrabeZa;
@@ -6,6 +8,12 @@ using Xunit;
 
 public class ScreenTests : AppTest
 {
+    static Delegate[] PortTestHandlers()
+    {
+        var handlers = (Delegate)typeof(HDServer).GetField("PortTestResult", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        return handlers == null ? new Delegate[0] : handlers.GetInvocationList();
+    }
+
     [Fact]
     public void J1_StartShowsTheVersionAndTheTwoModeButtons()
     {
@@ -27,8 +35,13 @@ public class ScreenTests : AppTest
         Assert.False(Host.View("StopButton").Enabled);
         Host.Back();
         Assert.NotNull(Host.View("versionText"));
+        Assert.Single(PortTestHandlers());   // the main screen shown twice listens once
         Host.Tap("MNCbutton");
         Assert.Equal(Globals.MakeNetworkCall_IP, ((EditText)Host.View("ip")).Text);
         Assert.Equal(Globals.MakeNetworkCall_Port, ((EditText)Host.View("port")).Text);
+        Host.Back();
+        Host.Back();
+        Assert.Null(Host.Current);
+        Assert.Empty(PortTestHandlers());    // the closed activity no longer listens
     }
 }

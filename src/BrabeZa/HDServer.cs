@@ -194,6 +194,7 @@ namespace BrabeZa {
 	            {
 	                if (ip.Address.AddressFamily == AddressFamily.InterNetwork) {
 	                    Console.Write(ip.Address.ToString() + " ");
+	                    s += ip.Address.ToString() + " ";
 	                }
 	            }
 	        }
@@ -226,10 +227,14 @@ namespace BrabeZa {
       try {
 				m_server = new TcpListener(ipNport);
 
-				usbhidlink.connectIfPresent();
-				
-				if (usbhidlink.deviceReady()) {
-					usbhidlink.InitRF();
+				// A dongle that fails here is left to the plug-in events; the timers below still start.
+				try {
+					usbhidlink.connectIfPresent();
+					
+					if (usbhidlink.deviceReady()) {
+						usbhidlink.InitRF();
+					}
+				} catch (Exception) {
 				}
           
         usbhidlink.usbHandler += new USBHIDLink.USBEventDelegate(this.USBEventHandler);        
@@ -590,6 +595,7 @@ namespace BrabeZa {
 					return false;
 				}
 			} catch (SocketException) {
+				s.Close();
 				return false;
 			}
 			s.NoDelay=true;
@@ -742,7 +748,7 @@ namespace BrabeZa {
 
 			r.burst = burst;
 
-      msgs.Add(r);
+      lock (msgs) msgs.Add(r);
 		}
 		
 		public int RemoveRetriableMessageById(List<RetriableMessage> msgs, byte id) {
@@ -763,7 +769,8 @@ namespace BrabeZa {
 		}
 
     public void ProcessRetriableMessages(List<RetriableMessage> msg, bool livemode) {
-			for(int i=0;i<msg.Count;i++) {
+			// The retry timer and the client and USB threads all run this on the same lists.
+			lock (msg) for(int i=0;i<msg.Count;i++) {
 				RetriableMessage l = msg[i];
 
 				bool attempt_to_send = false;
@@ -921,7 +928,7 @@ namespace BrabeZa {
 			if (commands[0] == "LIVEMODE_CANCELSEND") {
 				// this is a hardware sendbuf -- device wont take a new message, so cancel it
 
-				LiveMessages.Clear();
+				lock (LiveMessages) LiveMessages.Clear();
 				usbhidlink.Cancel_LiveMode_SendPacket();
 			}
 
@@ -1024,7 +1031,7 @@ namespace BrabeZa {
                      
                      foreach (string sport in ports) {
 
-                     	Mapping m = new Mapping(Protocol.Tcp, p, (int)short.Parse(sport), "HypnoServer");
+                     	Mapping m = new Mapping(Protocol.Tcp, p, int.Parse(sport), "HypnoServer");
                     	 device.CreatePortMapAsync(m);
                      }
                      cts.Cancel();

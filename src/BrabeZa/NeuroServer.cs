@@ -199,8 +199,7 @@ namespace BrabeZa
 
             // Fields are read by position: a marker, the packet's first byte, the number 6, then
             // the values. The order must stay in step with what the client expects.
-            return "! " + buf[0] + " 6 " + leftEEG + " " + rightEEG + " " + PPG + " " + spo2 + " " + dxyz + " " + nasalT
-                + " " + spo2;
+            return "! " + buf[0] + " 6 " + leftEEG + " " + rightEEG + " " + PPG + " " + spo2 + " " + dxyz + " " + nasalT;
 
         }
 

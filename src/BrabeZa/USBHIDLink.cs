@@ -90,8 +90,8 @@ namespace BrabeZa
 
             reportSize = 41;
 
-            iVid = Convert.ToInt16(vid, 16);
-            iPid = Convert.ToInt16(pid, 16);
+            iVid = Convert.ToInt32(vid, 16);
+            iPid = Convert.ToInt32(pid, 16);
 
             // Buffer size follows reportSize, so reportSize must be set before this line.
             readDataByteBuffer = Java.Nio.ByteBuffer.Allocate(reportSize);
@@ -195,10 +195,13 @@ namespace BrabeZa
 
                     writeEndPoint = intf.GetEndpoint(1);
 
+                    // A connection from an earlier call is closed before the device is opened again.
+                    if (conn != null) { conn.Close(); }
                     conn = usbManager.OpenDevice(device);
 
-                    // Passing true forces any kernel driver off the interface before claiming it.
-                    if (conn.ClaimInterface(intf, true))
+                    // Passing true forces any kernel driver off the interface before claiming it. A
+                    // device that could not be opened counts as broken.
+                    if (conn != null && conn.ClaimInterface(intf, true))
                     {
                         AttachedButBroken = false;
                     }

@@ -199,14 +199,18 @@ namespace DorveLix
         public override void OnDestroy()
         {
             // Event handlers are removed before Globals.server is set to null, so no late callback
-            // can run against a server that has been cleared.
-            mNotificationManager.CancelAll();
-            Globals.server.FPSReport -= server_serverHandler;
+            // can run against a server that has been cleared. A start refused for its port set up
+            // no notification and no server.
+            if (mNotificationManager != null) { mNotificationManager.CancelAll(); }
+            if (Globals.server != null) { Globals.server.FPSReport -= server_serverHandler; }
             Globals.usbHidLink.usbHandler -= usbHidLink_usbHandler;
             Globals.usbHidLink.AssertDetached();
-            Globals.server.StopServer();
+            if (Globals.server != null) { Globals.server.StopServer(); }
 
             this.UnregisterReceiver(Globals.usbReceiver);
+            // The manifest's receiver, which the system creates anew for each broadcast, must not
+            // reach this stopped service either.
+            UsbReceiver.theservice = null;
             StopForeground(true);
             // Setting this to null is what lets the next OnStartCommand rebuild the receiver, the
             // link and the server from scratch.
@@ -309,13 +313,14 @@ namespace DorveLix
 
                             if (param == "-p")
                             {
-                                // A non-numeric value throws here. An out-of-range port stops the
-                                // service, but setup still continues with that value.
-                                TCPport = Int32.Parse(val);
+                                // A non-numeric value gives 0. An out-of-range port stops the
+                                // service before any server is set up.
+                                Int32.TryParse(val, out TCPport);
 
                                 if ((TCPport > 65535) || (TCPport < defaultPort))
                                 {
                                     StopSelf();
+                                    return StartCommandResult.NotSticky;
                                 }
 
                             }
@@ -346,13 +351,13 @@ namespace DorveLix
 
                             if (param == "-o")
                             {
-                                // "-o" expects host:port. A missing port part throws before the
-                                // try block is reached.
+                                // "-o" expects host:port. A missing or non-numeric port fails the
+                                // dial like a refused one.
                                 var outparam = val.Split(':');
                                 bool res;
-                                int port = Int32.Parse(outparam[1]);
                                 try
                                 {
+                                    int port = Int32.Parse(outparam[1]);
                                     res = Globals.server.AddOutboundSocket(outparam[0], port, false);
                                 }
                                 catch (Exception ex)

@@ -77,8 +77,9 @@ namespace DorveLix
             Button MNCButton = FindViewById<Button>(Resource.Id.MNCbutton);
             versiontext.Text = HDServer.GetVersion();
 
-            // The handler is added on every SetMainView call, so returning to the main view
-            // attaches it again.
+            // Removed first, so returning to the main view does not attach the handler twice;
+            // OnDestroy removes it for good.
+            HDServer.PortTestResult -= HDServer_PortTestResult;
             HDServer.PortTestResult += HDServer_PortTestResult;
 
             MNCButton.Click += (a,b) =>
@@ -90,6 +91,12 @@ namespace DorveLix
             {
                 SetRNCView(false);
             };
+        }
+
+        protected override void OnDestroy()
+        {
+            HDServer.PortTestResult -= HDServer_PortTestResult;
+            base.OnDestroy();
         }
 
         private void HDServer_PortTestResult(int port,bool result)

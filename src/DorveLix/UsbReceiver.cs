@@ -20,7 +20,7 @@ namespace DorveLix
 
         // This is static, because the system creates its own instance through the parameterless
         // constructor. That instance reaches the service only through this field.
-        static BrabeZa theservice = null;
+        internal static BrabeZa theservice = null;
         public UsbReceiver(BrabeZa hds)
             : base()
         {

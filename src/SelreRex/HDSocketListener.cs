@@ -96,13 +96,14 @@ namespace SelreRex
             Thread thread2 = new Thread(DataOut);
             thread2.Start();
 
-            // Receive returning 0 bytes means the peer closed, but the loop keeps going and parses
-            // empty data.
+            // Receive returning 0 bytes means the peer closed; that ends the client like a socket
+            // error does.
             while (!m_stopClient)			// data-in polling
             {
                 try
                 {
                     iRx = m_clientSocket.Receive(byteBuffer);
+                    if (iRx == 0) { throw new SocketException((int)SocketError.Disconnecting); }
                     m_currentReceiveDateTime = System.DateTime.Now;
                     ParseReceiveBuffer(byteBuffer, iRx);
                 }
@@ -166,11 +167,13 @@ namespace SelreRex
 
                 if (tmp != "")
                 {
-                    if (m_clientSocket != null && !m_stopClient)
+                    // StopSocketListener may clear the field meanwhile, so the socket is read once.
+                    Socket socket = m_clientSocket;
+                    if (socket != null && !m_stopClient)
                     {
                         try
                         {
-                            m_clientSocket.Send(GetBytes(tmp));
+                            socket.Send(GetBytes(tmp));
                         }
                         catch (SocketException se)
                         {

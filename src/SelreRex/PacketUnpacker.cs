@@ -52,15 +52,13 @@ namespace SelreRex
 
         /// <summary>
         /// Joins two bytes, keeps the top 12 bits and sign-extends. Example: 0xFF,0xF0 gives 4095,
-        /// which becomes -1.
+        /// which becomes -1, and 0x80,0x00 gives 2048, which becomes -2048.
         /// </summary>
         public int Accel_fixdata_12bit(byte p, byte p2)
         {
             int p1 = ((int)p) * 256 + p2;
             p1 >>= 4;
-            // Uses > 2048, so a raw 2048 stays positive here, unlike the int overload below, which
-            // treats it as -2048.
-            if (p1 > 2048) p1 = -4096 + p1;
+            if (p1 > 2047) p1 = -4096 + p1;
             return p1;
         }
 
@@ -250,9 +248,8 @@ namespace SelreRex
                     break;
             }
 
-            // Longer packets copy bytes 29..31 straight through; the input must then be at least
-            // 32 bytes long, or indexing throws.
-            if (buf.Length > 16)
+            // Packets of at least 32 bytes copy bytes 29..31 straight through.
+            if (buf.Length > 31)
             {
                 rxbuf[29]                       =   (byte)(buf[29]);
                 rxbuf[30]                       =   (byte)(buf[30]);
@@ -353,8 +350,8 @@ namespace SelreRex
                 dark_ac += (byte)(((buf[13] & 63) << 2) + (buf[14] >> 6));
             }
 
-            // Copies bytes 29..31, which needs at least 32 bytes; a 30- or 31-byte packet throws.
-            if (buf.Length >= 30)
+            // Copies bytes 29..31 when the packet has them.
+            if (buf.Length >= 32)
             {
                 rxbuf[29] = buf[29];
                 rxbuf[30] = buf[30];

@@ -71,9 +71,15 @@ namespace Android.App
 
         public void RunOnUiThread(Action action) { lock (Host.UiLock) action(); }
 
+        protected virtual void OnDestroy() { }
+
         public virtual void OnBackPressed() { Finish(); }
 
-        public void Finish() { Host.activities.Remove(this); }
+        public void Finish()
+        {
+            Host.activities.Remove(this);
+            OnDestroy();
+        }
     }
 
     public enum StartCommandResult { Sticky = 1, NotSticky = 2 }

@@ -54,10 +54,16 @@ namespace Android.Hardware.Usb
 
     public class UsbDeviceConnection : Java.Lang.Object
     {
+        bool closed;
+
         public bool ClaimInterface(UsbInterface intf, bool force) { return Dongle.Plugged; }
+
+        /// <summary>A closed connection transfers nothing.</summary>
+        public void Close() { closed = true; }
 
         public int BulkTransfer(UsbEndpoint endpoint, byte[] buffer, int length, int timeout)
         {
+            if (closed) return -1;
             return endpoint.IsIn ? Dongle.Read(buffer, length, timeout) : Dongle.Write(buffer, length);
         }
     }
