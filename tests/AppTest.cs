@@ -63,9 +63,7 @@ public abstract class AppTest : IDisposable
     {
         Host.Reset();
         Dongle.Unplug();
-        // The app's static state starts as in a new process: activities closed here keep their
-        // port test handler, and the service keeps the last dongle state.
-        typeof(HDServer).GetField("PortTestResult", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        // The app's static state starts as in a new process: the service keeps the last dongle state.
         typeof(DorveLix.BrabeZa).GetField("usb_attached", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
         // The USB read thread never ends; in the background it lets the test run exit.
         var usbThread = (Thread)typeof(USBHIDLink).GetField("myThread", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);

@@ -316,7 +316,7 @@ namespace Android.App
         public static void Reset()
         {
             foreach (Service s in services.Values.ToList()) Destroy(s);
-            activities.Clear();
+            foreach (Activity a in activities.ToList()) a.Finish();
             receivers.Clear();
             Notifications.CancelAll();
         }
