@@ -314,7 +314,7 @@ namespace BrabeZa {
 		}
 
 		private void USBEventHandler(int eventcode, object data) {
-			if (eventcode == 257) {
+			if (eventcode == USBHIDLink.EVENT_GENERIC_PLUG) {
 				debug("Dongle plugged in");
 				try {
 					usbhidlink.StopAsyncRead();
@@ -330,7 +330,7 @@ namespace BrabeZa {
 
 			}
 
-			if (eventcode == 258) {
+			if (eventcode == USBHIDLink.EVENT_GENERIC_UNPLUG) {
 				Console.WriteLine("Dongle removed");
 				BroadcastDongleState();
 			}
@@ -342,7 +342,7 @@ namespace BrabeZa {
 			///////////////////////////
 			
 			
-			if (eventcode == 259) {
+			if (eventcode == USBHIDLink.EVENT_GENERIC_USBDATA_ASYNCPACKETRECEIVED) {
 
 				do { } while (PROCESSING_PACKET);
 				PROCESSING_PACKET=true;

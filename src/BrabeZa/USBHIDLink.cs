@@ -227,13 +227,11 @@ namespace BrabeZa
 
             if (b == true)
             {
-                // 0x45 and 0x46 are the same codes as LP_CMD_AMPLIFIED_ACK_ON and
-                // LP_CMD_AMPLIFIED_ACK_OFF.
-                outputReport[0] = 0x45;
+                outputReport[0] = LP_CMD_AMPLIFIED_ACK_ON;
             }
             else
             {
-                outputReport[0] = 0x46;
+                outputReport[0] = LP_CMD_AMPLIFIED_ACK_OFF;
             }
             // Returns true only if the report was written within the 50 ms timeout.
             return conn.BulkTransfer(writeEndPoint, outputReport, outputReport.Length, 50) > 0;

@@ -251,14 +251,13 @@ namespace DorveLix
 
         private void usbHidLink_usbHandler(int eventcode, object data)
         {
-            // Event 546 carries a status string for the notification. Event 819 signals that USB
-            // permission was obtained.
-            if (eventcode == 546)
+            // EVENT_DEBUG carries a status string for the notification.
+            if (eventcode == USBHIDLink.EVENT_DEBUG)
             {
                 LastEvent = (String)data;
                 updateNotification();
             }
-            else if (eventcode == 819)
+            else if (eventcode == USBHIDLink.EVENT_ANDROIDPERMISSION)
             {
                 LastEvent = "Dongle permissions acquired";
                 if (Globals.usbHidLink.deviceReady())

@@ -29,9 +29,8 @@ namespace SelreRex
         public bool Poll()
         {
             DateTime t = System.DateTime.Now;
-            // Ticks are 100 ns, so dividing by 10000 gives milliseconds.
             long lastdif_ms =
-                ((t.Ticks - lastsample_datetime.Ticks) / 10000);
+                ((t.Ticks - lastsample_datetime.Ticks) / TimeSpan.TicksPerMillisecond);
             // is FHSS enabled?
             if (enabled == true)
             {
