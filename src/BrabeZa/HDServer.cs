@@ -176,7 +176,7 @@ namespace BrabeZa {
 			WebDownload wd = new WebDownload(16000);
 			try {
 				return wd.DownloadString(base_server_url + "myip.php");
-			} catch (WebException e) {
+			} catch (WebException) {
 				return "";
 			}
 		}
@@ -354,9 +354,9 @@ namespace BrabeZa {
 				bool processed = false;
 
 				ulong hwtime = bg.hardwareTime;
-				byte[] b = (byte[])bg.readData;
+				byte[] b = bg.readData;
 
-				int pack = (int)b[0];
+				int pack = b[0];
 				
 				// SPECIAL PACKET: DEBUG
 				if (b[0] == 252) {
@@ -379,15 +379,15 @@ namespace BrabeZa {
 						//                         SRC OFFSET DST OFFSET DATA_LEN
 						System.Array.Copy(b, 3, payload, 0, data_len - 1);
 						string payload_s = BitConverter.ToString(payload);
-						if ( RemoveRetriableMessageById( (List<RetriableMessage>)IdleMessages, retrypacketid) > -1) {
+						if ( RemoveRetriableMessageById( IdleMessages, retrypacketid) > -1) {
 							BroadcastOutput("IDLEMODE_ACKBYTES " + retrypacketid.ToString() + " " + payload_s);
 							Console.WriteLine("IDLEMODE_ACKBYTES " + retrypacketid.ToString() + " " + payload_s);
 						} else {
 							Console.WriteLine("CANT FIND IDLEMODE_ACKBYTES " + retrypacketid.ToString() + " " + payload_s);
 						}
-					} catch (System.OverflowException oe) {
+					} catch (System.OverflowException) {
 						BroadcastOutput("Overflow exception. Bad packet?");
-					} catch (System.ArgumentException ae) {
+					} catch (System.ArgumentException) {
 						BroadcastOutput("Argument exception. Bad packet?");
 					}
 				}
@@ -436,9 +436,7 @@ namespace BrabeZa {
 						t += 0.56;
 						this.tot_ms_since_last_sample += t;
 						nsamples++;
-						this.average_ms = this.tot_ms_since_last_sample / (double)nsamples;
-						
-						string timestr = BitConverter.ToString( BitConverter.GetBytes(hwtime) );
+						this.average_ms = this.tot_ms_since_last_sample / nsamples;
 						
 						byte[] bbb = packetUnpacker.UnpackBuffer(b);
 	
@@ -456,7 +454,7 @@ namespace BrabeZa {
 							
 							
 							
-							previous_packet_counter = (int)(pack - 1);
+							previous_packet_counter = pack - 1;
 							if (pack < 0) pack += 252;
 							is_last = true;
 							Console.WriteLine("LDist: " + npacketsmissed.ToString());
@@ -777,7 +775,7 @@ namespace BrabeZa {
 				if (l.retries > 0) {
 					attempt_to_send = true;
 					if ( l.lastsend != null) {
-			    		TimeSpan toLastsend = (((DateTime)DateTime.Now) - ((DateTime)l.lastsend));
+			    		TimeSpan toLastsend = (DateTime.Now - ((DateTime)l.lastsend));
 
 						if (toLastsend.TotalMilliseconds < l.retry_ms) {  // have to wait more
 							attempt_to_send = false;
@@ -857,8 +855,7 @@ namespace BrabeZa {
 		private void socketListener_DataReceived(object sender, object o) {
 			string indata = ((string)o);
 
-			string crlf = "";
-			string receiveddata = indata.Replace("\r\n", crlf).Replace("\n", crlf).Replace("\r", crlf);
+			string receiveddata = indata.Replace("\r\n", "").Replace("\n", "").Replace("\r", "");
 			Console.Write("Client says: " + receiveddata + "\r\n");
 
 			char[] delim = { ' ' };
@@ -903,7 +900,7 @@ namespace BrabeZa {
 				byte[] payload = HexToBytes(commands[5]);
 				
 				
-				AddRetriableMessage(IdleMessages, retries, packetid, interval, burst, (byte[])payload);
+				AddRetriableMessage(IdleMessages, retries, packetid, interval, burst, payload);
 				
 				ProcessRetriableMessages(IdleMessages, false);
 			}
@@ -920,7 +917,7 @@ namespace BrabeZa {
 				int interval = short.Parse(commands[3]);
 				byte[] data = HexToBytes(commands[4]);
 				
-				AddRetriableMessage(LiveMessages, retries, packetid, interval, 0, (byte[])data);
+				AddRetriableMessage(LiveMessages, retries, packetid, interval, 0, data);
 
 				ProcessRetriableMessages(LiveMessages, true);
 			}
@@ -992,7 +989,6 @@ namespace BrabeZa {
         cts.CancelAfter(1000);
          
     		NatDevice device = null;
-        StringBuilder builder = new StringBuilder();
         nd.DiscoverDeviceAsync(PortMapper.Upnp, cts)
         	.ContinueWith((tt) => {
                 device = tt.Result;
@@ -1019,7 +1015,6 @@ namespace BrabeZa {
          cts.CancelAfter(1000);
          
          NatDevice device = null;
-         StringBuilder builder = new StringBuilder();
          nd.DiscoverDeviceAsync(PortMapper.Upnp, cts)
              .ContinueWith((tt) => {
                  device = tt.Result;

@@ -359,7 +359,7 @@ namespace DorveLix
                                     int port = Int32.Parse(outparam[1]);
                                     res = Globals.server.AddOutboundSocket(outparam[0], port, false);
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
                                     res = false;
                                 }

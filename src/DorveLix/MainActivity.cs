@@ -117,8 +117,6 @@ namespace DorveLix
         private void RNCView_UpdateButtons(bool isConnected)
         {
 
-            EditText ip_rv    = FindViewById<EditText>(Resource.Id.localIP);
-            EditText ip_g = FindViewById<EditText>(Resource.Id.globalIP);
             EditText port = FindViewById<EditText>(Resource.Id.port);
             CheckBox checkBoxNat = FindViewById<CheckBox>(Resource.Id.checkBoxNat);
 
@@ -199,12 +197,8 @@ namespace DorveLix
 
             // and all dem texts
 
-            String myIP_l = HDServer.GetLocalIPAddress();
-
-            String myIP_g = HDServer.GetGlobalIPAddress();
-
-            ip_l.Text = myIP_l;
-            ip_g.Text = myIP_g;
+            ip_l.Text = HDServer.GetLocalIPAddress();
+            ip_g.Text = HDServer.GetGlobalIPAddress();
 
             port.Text = Globals.ReceiveNetworkCall_Port;
 
@@ -343,7 +337,7 @@ namespace DorveLix
                 socket.EndConnect(asyncConnect);
 
             }
-            catch (SocketException e)
+            catch (SocketException)
             {
                 // A failed connect is reported as a server that has not been started. The send is
                 // then skipped because the socket is not connected.

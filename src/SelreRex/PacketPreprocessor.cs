@@ -127,7 +127,7 @@ namespace SelreRex
             int from = orig[location1] * 256 + orig[location2];
             int to = dest[location1] * 256 + dest[location2];
 
-            int newval = (int)(from + (to - from) * ((float)(pos + 1) / (float)maxpos));
+            int newval = (int)(from + (to - from) * ((float)(pos + 1) / maxpos));
 
             newpacket[location1] = (byte)(newval >> 8);
             newpacket[location2] = (byte)(newval & 0x00ff);

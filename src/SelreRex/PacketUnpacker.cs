@@ -56,7 +56,7 @@ namespace SelreRex
         /// </summary>
         public int Accel_fixdata_12bit(byte p, byte p2)
         {
-            int p1 = ((int)p) * 256 + p2;
+            int p1 = p * 256 + p2;
             p1 >>= 4;
             if (p1 > 2047) p1 = -4096 + p1;
             return p1;
@@ -74,7 +74,7 @@ namespace SelreRex
         /// </summary>
         public int ADS_fixdata_16bit(byte p, byte p2)
         {
-            int p1 = ((int)p) * 256 + p2;
+            int p1 = p * 256 + p2;
             if (p1 >= 32768) p1 -= 65536;
             p1 /= 8;
             p1 += 512;
@@ -106,8 +106,6 @@ namespace SelreRex
             // case always falls in one mod-3 group (0,3,6 / 1,4,7 / 2,5,8).
             byte byte_mod3 = (byte)((buf[0]) % 3);
             byte byte_mod9 = (byte)((buf[0]) % 9);
-
-            byte packetSelector = rxbuf[0];
 
             /* Ignore sampling rate for this server component. No use. */
 
@@ -156,7 +154,7 @@ namespace SelreRex
                 case 0:     // Ambient: IR
                     // 10-bit DAC value: the low nibble of byte 9 gives the high bits and the top
                     // six bits of byte 10 the low bits.
-                    int wDacVal_IR =                    (int)((buf[9] & 0x0f) * 64)         +   (int)((buf[10] >> 2));
+                    int wDacVal_IR =                    (buf[9] & 0x0f) * 64         +   (buf[10] >> 2);
                     rxbuf[11]                       =   (byte)(wDacVal_IR >> 8);
                     rxbuf[12]                       =   (byte)(wDacVal_IR & 255);
                     int wAcVal_IR                   =   (((buf[10] & 3) * 256) + buf[11]);
@@ -164,7 +162,7 @@ namespace SelreRex
                     rxbuf[27]                       =   (byte)(wAcVal_IR >> 8);
                     rxbuf[28]                       =   (byte)(wAcVal_IR & 255);
                     // sync bit 13
-                    int b13val = (int)(buf[12] * 4) + (byte)(buf[13] >> 6);
+                    int b13val = (buf[12] * 4) + (buf[13] >> 6);
                     rxbuf[17]   =   (byte)(b13val >> 8);
                     rxbuf[18]   =   (byte)(b13val & 255);
 
@@ -183,7 +181,7 @@ namespace SelreRex
                     }
                     break;
                 case 1:     // Ambient: Red
-                    int wDacVal_Red =                   (int)((buf[9] & 0x0f) * 64)     +   (int)((buf[10] >> 2));
+                    int wDacVal_Red =                   (buf[9] & 0x0f) * 64     +   (buf[10] >> 2);
                     rxbuf[13]                       =   (byte)(wDacVal_Red >> 8);
                     rxbuf[14]                       =   (byte)(wDacVal_Red & 255);
                     int wAcVal_Red                  =   (((buf[10] & 3) * 256) + buf[11]);
@@ -191,7 +189,7 @@ namespace SelreRex
                     rxbuf[25]                       =   (byte)(wAcVal_Red >> 8);
                     rxbuf[26]                       =   (byte)(wAcVal_Red & 255);
                     // sync bit 13
-                    int b13valRed = (int)(buf[12] * 4) + (byte)(buf[13] >> 6);
+                    int b13valRed = (buf[12] * 4) + (buf[13] >> 6);
                     rxbuf[15]   =   (byte)(b13valRed >> 8);
                     rxbuf[16]   =   (byte)(b13valRed & 255);
                     // Sound pressure is 10 bits sent in two halves: group 1 supplies the upper 5
@@ -204,17 +202,17 @@ namespace SelreRex
                     switch (byte_mod9)
                     {
                         case 2: // Ambient: Nasal-L
-                            int wDacVal_NasalL = ((int)(buf[9] & 0x0f) * 256 + (int)buf[10]) >> 2;
+                            int wDacVal_NasalL = ((buf[9] & 0x0f) * 256 + buf[10]) >> 2;
                             rxbuf[36]   =   (byte)(wDacVal_NasalL >> 8);
                             rxbuf[37]   =   (byte)(wDacVal_NasalL & 255);
                             break;
                         case 5: // Ambient: Red
-                            int ambientRed = ((int)(buf[9] & 0x0f) * 256 + (int)buf[10]) >> 2;
+                            int ambientRed = ((buf[9] & 0x0f) * 256 + buf[10]) >> 2;
                             rxbuf[23]   =   (byte)(ambientRed >> 8);
                             rxbuf[24]   =   (byte)(ambientRed & 255);
                             break;
                         case 8: // Ambient: IR
-                            int ambientIr = ((int)(buf[9] & 0x0f) * 256 + (int)buf[10]) >> 2;
+                            int ambientIr = ((buf[9] & 0x0f) * 256 + buf[10]) >> 2;
                             rxbuf[21]   =   (byte)(ambientIr >> 8);
                             rxbuf[22]   =   (byte)(ambientIr & 255);
                             break;
@@ -225,10 +223,10 @@ namespace SelreRex
                     soundpressure += ((buf[13] & 0x3e) >> 1);
                     rxbuf[19]   =   (byte)(soundpressure >> 8);
                     rxbuf[20]   =   (byte)(soundpressure & 255);
-                    int wDacVal_Nasal_L = (int)((buf[10] & 3) * 256) + (int)(buf[11]);
+                    int wDacVal_Nasal_L = ((buf[10] & 3) * 256) + buf[11];
                     rxbuf[34]   =   (byte)(wDacVal_Nasal_L >> 8);
                     rxbuf[35]   =   (byte)(wDacVal_Nasal_L & 255);
-                    int wDacVal_Nasal_R = (buf[12] * 4) + (byte)(buf[13] >> 6);
+                    int wDacVal_Nasal_R = (buf[12] * 4) + (buf[13] >> 6);
                     rxbuf[32]   =   (byte)(wDacVal_Nasal_R >> 8);
                     rxbuf[33]   =   (byte)(wDacVal_Nasal_R & 255);
                     break;
@@ -251,9 +249,9 @@ namespace SelreRex
             // Packets of at least 32 bytes copy bytes 29..31 straight through.
             if (buf.Length > 31)
             {
-                rxbuf[29]                       =   (byte)(buf[29]);
-                rxbuf[30]                       =   (byte)(buf[30]);
-                rxbuf[31]                       =   (byte)(buf[31]);
+                rxbuf[29]                       =   buf[29];
+                rxbuf[30]                       =   buf[30];
+                rxbuf[31]                       =   buf[31];
             }
 
             // After other event (bodytemp) we know the button state
