@@ -689,12 +689,12 @@ namespace BrabeZa {
 				
 				
 				
-				StopAllSocketListers();
+				StopAllSocketListeners();
 			}
 		}
 
-		private void StopAllSocketListers() {
-			debug(DateTime.Now.ToLongTimeString() + " - StopAllSocketListers.");
+		private void StopAllSocketListeners() {
+			debug(DateTime.Now.ToLongTimeString() + " - StopAllSocketListeners.");
 			if (m_socketListenersList == null) {
 				
 				return;
@@ -878,9 +878,9 @@ namespace BrabeZa {
 				string porttext = commands[2];
 				
 				// ensure that it is coming from localhost
-				string localEndPoint = hsl.m_clientSocket.RemoteEndPoint.ToString().Split(':')[0];
-				string remoteIpAddressString = hsl.m_clientSocket.LocalEndPoint.ToString().Split(':')[0];
-				if ( localEndPoint == remoteIpAddressString ) {
+				string remoteAddress = hsl.m_clientSocket.RemoteEndPoint.ToString().Split(':')[0];
+				string localAddress = hsl.m_clientSocket.LocalEndPoint.ToString().Split(':')[0];
+				if ( remoteAddress == localAddress ) {
 					if (AddOutboundSocket(ipaddr, int.Parse(porttext), false)) {
 						Console.WriteLine("DIALOUT_OK");
 					} else {

@@ -209,143 +209,143 @@ namespace BrabeZa
         /// </summary>
         public string GetHeaderString()
         {
-            var datarecords = new EDFSignal[6];
-            for (int i = 0; i < datarecords.Length; i++)
+            var signals = new EDFSignal[6];
+            for (int i = 0; i < signals.Length; i++)
             {
-                datarecords[i] = new EDFSignal();
+                signals[i] = new EDFSignal();
             }
 
 
             // Widths per field: label 16, transducer 80, dimension and each min/max 8,
             // prefiltering 80, samples 8, reserved 32.
-            datarecords[0].label = "EEG L".PadRight(16, ' ');
-            datarecords[0].transducer = "Ag/AgCl Electrode".PadRight(80, ' ');
-            datarecords[0].physical_dimension = "uV".PadRight(8, ' ');
-            datarecords[0].physical_minimum = "-494".PadRight(8, ' ');
-            datarecords[0].physical_maximum = "494".PadRight(8, ' ');
-            datarecords[0].digital_minimum = "-8192".PadRight(8, ' ');
-            datarecords[0].digital_maximum = "8192".PadRight(8, ' ');
-            datarecords[0].prefiltering = "HP:0.1Hz LP:75Hz".PadRight(80, ' ');
-            datarecords[0].samples_in_data_record = "256".PadRight(8, ' ');
-            datarecords[0].reserved = "".PadRight(32, ' ');
+            signals[0].label = "EEG L".PadRight(16, ' ');
+            signals[0].transducer = "Ag/AgCl Electrode".PadRight(80, ' ');
+            signals[0].physical_dimension = "uV".PadRight(8, ' ');
+            signals[0].physical_minimum = "-494".PadRight(8, ' ');
+            signals[0].physical_maximum = "494".PadRight(8, ' ');
+            signals[0].digital_minimum = "-8192".PadRight(8, ' ');
+            signals[0].digital_maximum = "8192".PadRight(8, ' ');
+            signals[0].prefiltering = "HP:0.1Hz LP:75Hz".PadRight(80, ' ');
+            signals[0].samples_in_data_record = "256".PadRight(8, ' ');
+            signals[0].reserved = "".PadRight(32, ' ');
 
 
             // The right EEG signal reuses every setting of the left one except the label.
-            datarecords[1].label = "EEG R".PadRight(16, ' ');
-            datarecords[1].transducer = datarecords[0].transducer;
-            datarecords[1].physical_dimension = datarecords[0].physical_dimension;
-            datarecords[1].physical_minimum = datarecords[0].physical_minimum;
-            datarecords[1].physical_maximum = datarecords[0].physical_maximum;
-            datarecords[1].digital_minimum = datarecords[0].digital_minimum;
-            datarecords[1].digital_maximum = datarecords[0].digital_maximum;
-            datarecords[1].prefiltering = datarecords[0].prefiltering;
-            datarecords[1].samples_in_data_record = datarecords[0].samples_in_data_record;
-            datarecords[1].reserved = datarecords[0].reserved;
+            signals[1].label = "EEG R".PadRight(16, ' ');
+            signals[1].transducer = signals[0].transducer;
+            signals[1].physical_dimension = signals[0].physical_dimension;
+            signals[1].physical_minimum = signals[0].physical_minimum;
+            signals[1].physical_maximum = signals[0].physical_maximum;
+            signals[1].digital_minimum = signals[0].digital_minimum;
+            signals[1].digital_maximum = signals[0].digital_maximum;
+            signals[1].prefiltering = signals[0].prefiltering;
+            signals[1].samples_in_data_record = signals[0].samples_in_data_record;
+            signals[1].reserved = signals[0].reserved;
 
             // Signals 3 to 5 copy their settings from this one and change only the label and
             // transducer.
-            datarecords[2].label = "Pulse".PadRight(16, ' ');
-            datarecords[2].transducer = "PPG".PadRight(80, ' ');
-            datarecords[2].physical_dimension = "none".PadRight(8, ' ');
-            datarecords[2].physical_minimum = "0".PadRight(8, ' ');
-            datarecords[2].physical_maximum = "1023".PadRight(8, ' ');
-            datarecords[2].digital_minimum = "0".PadRight(8, ' ');
-            datarecords[2].digital_maximum = "1023".PadRight(8, ' ');
-            datarecords[2].prefiltering = "none".PadRight(80, ' ');
-            datarecords[2].samples_in_data_record = "256".PadRight(8, ' ');
-            datarecords[2].reserved = "".PadRight(32, ' ');
+            signals[2].label = "Pulse".PadRight(16, ' ');
+            signals[2].transducer = "PPG".PadRight(80, ' ');
+            signals[2].physical_dimension = "none".PadRight(8, ' ');
+            signals[2].physical_minimum = "0".PadRight(8, ' ');
+            signals[2].physical_maximum = "1023".PadRight(8, ' ');
+            signals[2].digital_minimum = "0".PadRight(8, ' ');
+            signals[2].digital_maximum = "1023".PadRight(8, ' ');
+            signals[2].prefiltering = "none".PadRight(80, ' ');
+            signals[2].samples_in_data_record = "256".PadRight(8, ' ');
+            signals[2].reserved = "".PadRight(32, ' ');
 
-            datarecords[3].label = "NOISE".PadRight(16, ' ');
-            datarecords[3].transducer = "Sound sensor".PadRight(80, ' ');                        
-            datarecords[3].physical_dimension = datarecords[2].physical_dimension;
-            datarecords[3].physical_minimum = datarecords[2].physical_minimum;
-            datarecords[3].physical_maximum = datarecords[2].physical_maximum;
-            datarecords[3].digital_minimum = datarecords[2].digital_minimum;
-            datarecords[3].digital_maximum = datarecords[2].digital_maximum;
-            datarecords[3].prefiltering = datarecords[2].prefiltering;
-            datarecords[3].samples_in_data_record = datarecords[2].samples_in_data_record;
-            datarecords[3].reserved = datarecords[2].reserved;
-
-
-            datarecords[4].label = "dXYZ".PadRight(16, ' ');
-            datarecords[4].transducer = "Accelerometer".PadRight(80, ' ');
-            datarecords[4].physical_dimension = datarecords[2].physical_dimension;
-            datarecords[4].physical_minimum = datarecords[2].physical_minimum;
-            datarecords[4].physical_maximum = datarecords[2].physical_maximum;
-            datarecords[4].digital_minimum = datarecords[2].digital_minimum;
-            datarecords[4].digital_maximum = datarecords[2].digital_maximum;
-            datarecords[4].prefiltering = datarecords[2].prefiltering;
-            datarecords[4].samples_in_data_record = datarecords[2].samples_in_data_record;
-            datarecords[4].reserved = datarecords[2].reserved;
+            signals[3].label = "NOISE".PadRight(16, ' ');
+            signals[3].transducer = "Sound sensor".PadRight(80, ' ');                        
+            signals[3].physical_dimension = signals[2].physical_dimension;
+            signals[3].physical_minimum = signals[2].physical_minimum;
+            signals[3].physical_maximum = signals[2].physical_maximum;
+            signals[3].digital_minimum = signals[2].digital_minimum;
+            signals[3].digital_maximum = signals[2].digital_maximum;
+            signals[3].prefiltering = signals[2].prefiltering;
+            signals[3].samples_in_data_record = signals[2].samples_in_data_record;
+            signals[3].reserved = signals[2].reserved;
 
 
-            datarecords[5].label = "Nasal".PadRight(16, ' ');
-            datarecords[5].transducer = "Thermistors".PadRight(80, ' ');
-            datarecords[5].physical_dimension = datarecords[2].physical_dimension;
-            datarecords[5].physical_minimum = datarecords[2].physical_minimum;
-            datarecords[5].physical_maximum = datarecords[2].physical_maximum;
-            datarecords[5].digital_minimum = datarecords[2].digital_minimum;
-            datarecords[5].digital_maximum = datarecords[2].digital_maximum;
-            datarecords[5].prefiltering = datarecords[2].prefiltering;
-            datarecords[5].samples_in_data_record = datarecords[2].samples_in_data_record;
-            datarecords[5].reserved = datarecords[2].reserved;
+            signals[4].label = "dXYZ".PadRight(16, ' ');
+            signals[4].transducer = "Accelerometer".PadRight(80, ' ');
+            signals[4].physical_dimension = signals[2].physical_dimension;
+            signals[4].physical_minimum = signals[2].physical_minimum;
+            signals[4].physical_maximum = signals[2].physical_maximum;
+            signals[4].digital_minimum = signals[2].digital_minimum;
+            signals[4].digital_maximum = signals[2].digital_maximum;
+            signals[4].prefiltering = signals[2].prefiltering;
+            signals[4].samples_in_data_record = signals[2].samples_in_data_record;
+            signals[4].reserved = signals[2].reserved;
+
+
+            signals[5].label = "Nasal".PadRight(16, ' ');
+            signals[5].transducer = "Thermistors".PadRight(80, ' ');
+            signals[5].physical_dimension = signals[2].physical_dimension;
+            signals[5].physical_minimum = signals[2].physical_minimum;
+            signals[5].physical_maximum = signals[2].physical_maximum;
+            signals[5].digital_minimum = signals[2].digital_minimum;
+            signals[5].digital_maximum = signals[2].digital_maximum;
+            signals[5].prefiltering = signals[2].prefiltering;
+            signals[5].samples_in_data_record = signals[2].samples_in_data_record;
+            signals[5].reserved = signals[2].reserved;
 
 
             // Fixed general header section. Its last field is the signal count, padded to 4
             // characters.
-            string s = "0       58/12/2018 10:58:14                                                             Startdate 12-Jan-2018 [SeldaRel]                                                12.01.1810.58.15512                                                 -1      1       " + datarecords.Length.ToString().PadRight(4, ' ');
+            string s = "0       58/12/2018 10:58:14                                                             Startdate 12-Jan-2018 [SeldaRel]                                                12.01.1810.58.15512                                                 -1      1       " + signals.Length.ToString().PadRight(4, ' ');
 
             // EDF stores each field for all signals consecutively, not signal by signal, so these
             // loops must keep this field order.
-            for (int i = 0; i < datarecords.Length; i++)
+            for (int i = 0; i < signals.Length; i++)
             {
-                s += datarecords[i].label;
+                s += signals[i].label;
             }
 
-            for (int i = 0; i < datarecords.Length; i++)
+            for (int i = 0; i < signals.Length; i++)
             {
-                s += datarecords[i].transducer;
+                s += signals[i].transducer;
             }
 
 
-            for (int i = 0; i < datarecords.Length; i++)
+            for (int i = 0; i < signals.Length; i++)
             {
-                s += datarecords[i].physical_dimension;
+                s += signals[i].physical_dimension;
             }
 
-            for (int i = 0; i < datarecords.Length; i++)
+            for (int i = 0; i < signals.Length; i++)
             {
-                s += datarecords[i].physical_minimum;
+                s += signals[i].physical_minimum;
             }
 
-            for (int i = 0; i < datarecords.Length; i++)
+            for (int i = 0; i < signals.Length; i++)
             {
-                s += datarecords[i].physical_maximum;
+                s += signals[i].physical_maximum;
             }
 
-            for (int i = 0; i < datarecords.Length; i++)
+            for (int i = 0; i < signals.Length; i++)
             {
-                s += datarecords[i].digital_minimum;
+                s += signals[i].digital_minimum;
             }
 
-            for (int i = 0; i < datarecords.Length; i++)
+            for (int i = 0; i < signals.Length; i++)
             {
-                s += datarecords[i].digital_maximum;
+                s += signals[i].digital_maximum;
             }
 
-            for (int i = 0; i < datarecords.Length; i++)
+            for (int i = 0; i < signals.Length; i++)
             {
-                s += datarecords[i].prefiltering;
+                s += signals[i].prefiltering;
             }
 
-            for (int i = 0; i < datarecords.Length; i++)
+            for (int i = 0; i < signals.Length; i++)
             {
-                s += datarecords[i].samples_in_data_record;
+                s += signals[i].samples_in_data_record;
             }
 
-            for (int i = 0; i < datarecords.Length; i++)
+            for (int i = 0; i < signals.Length; i++)
             {
-                s += datarecords[i].reserved;
+                s += signals[i].reserved;
             }
 
 

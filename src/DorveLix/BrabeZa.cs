@@ -202,7 +202,7 @@ namespace DorveLix
             // can run against a server that has been cleared. A start refused for its port set up
             // no notification and no server.
             if (mNotificationManager != null) { mNotificationManager.CancelAll(); }
-            if (Globals.server != null) { Globals.server.FPSReport -= server_serverHandler; }
+            if (Globals.server != null) { Globals.server.FPSReport -= server_FPSReport; }
             Globals.usbHidLink.usbHandler -= usbHidLink_usbHandler;
             Globals.usbHidLink.AssertDetached();
             if (Globals.server != null) { Globals.server.StopServer(); }
@@ -296,7 +296,7 @@ namespace DorveLix
                     InitUSBHardware();
 
                     int TCPport = 8000;
-                    int defaultPort = 1024;
+                    int minimumPort = 1024;
 
                     // The arguments come as space-separated key=value tokens. A missing "args"
                     // extra would throw here.
@@ -316,7 +316,7 @@ namespace DorveLix
                                 // service before any server is set up.
                                 Int32.TryParse(val, out TCPport);
 
-                                if ((TCPport > 65535) || (TCPport < defaultPort))
+                                if ((TCPport > 65535) || (TCPport < minimumPort))
                                 {
                                     StopSelf();
                                     return StartCommandResult.NotSticky;
@@ -376,7 +376,7 @@ namespace DorveLix
 
                     // The handlers are attached only after all sockets are set up, so FPS reports
                     // drive the notification from then on.
-                    Globals.server.FPSReport += server_serverHandler;
+                    Globals.server.FPSReport += server_FPSReport;
                     Globals.usbHidLink.usbHandler += usbHidLink_usbHandler;
 
                     Notification n = setUpNotification();
@@ -397,7 +397,7 @@ namespace DorveLix
             return StartCommandResult.NotSticky;
         }
 
-        void server_serverHandler(int fps, int fps_eeg_reconstructed, int fps_eeg_interpolated)
+        void server_FPSReport(int fps, int fps_eeg_reconstructed, int fps_eeg_interpolated)
         {
             // Each FPS report retries the USB setup while permission is not yet granted, which
             // acts as a periodic poll.

@@ -77,10 +77,10 @@ namespace SelreRex
                         glitch_magnitude = (buf[oMSB] * 256 + buf[oLSB]) - priorSampleValue;
                     }
 
-                    int PPGi = (buf[oMSB] * 256 + buf[oLSB]);
-                    PPGi -= glitch_magnitude;
-                    buf[oMSB] = (byte)(PPGi >> 8);
-                    buf[oLSB] = (byte)(PPGi & 0x00FF);
+                    int sample = (buf[oMSB] * 256 + buf[oLSB]);
+                    sample -= glitch_magnitude;
+                    buf[oMSB] = (byte)(sample >> 8);
+                    buf[oLSB] = (byte)(sample & 0x00FF);
 
 
                 }

@@ -169,7 +169,7 @@ namespace SelreRex
 
 
             // Byte 0 of every interpolated packet is set to 10.
-            newpacket[0] = PREPROCESSOR_BUFFER_SIZE;
+            newpacket[0] = 10;
 
             return newpacket;
         }
