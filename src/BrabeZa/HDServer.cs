@@ -350,11 +350,11 @@ namespace BrabeZa {
 				// READING -- TRANSMITTER SENDS US DATA
 				//--------------------------------
 				
-				TimedAsyncObject bg = (TimedAsyncObject)data;
+				TimedAsyncObject received = (TimedAsyncObject)data;
 				bool processed = false;
 
-				ulong hwtime = bg.hardwareTime;
-				byte[] b = bg.readData;
+				ulong hwtime = received.hardwareTime;
+				byte[] b = received.readData;
 
 				int pack = b[0];
 				
@@ -438,7 +438,7 @@ namespace BrabeZa {
 						nsamples++;
 						this.average_ms = this.tot_ms_since_last_sample / nsamples;
 						
-						byte[] bbb = packetUnpacker.UnpackBuffer(b);
+						byte[] unpacked = packetUnpacker.UnpackBuffer(b);
 	
 						int npacketsmissed=0;
 
@@ -471,8 +471,8 @@ namespace BrabeZa {
 							
 							int cnt = 1;
 							for (int x=0;x<npacketsmissed;x++) {
-								byte[] postbuffer = new byte[bbb.Length];
-								Array.Copy(bbb, postbuffer, bbb.Length);
+								byte[] postbuffer = new byte[unpacked.Length];
+								Array.Copy(unpacked, postbuffer, unpacked.Length);
 								
 								int[,] eegdata = packetUnpacker.UnpackEEGData(b);
 								
@@ -480,25 +480,25 @@ namespace BrabeZa {
 									// plot received packet
 									postbuffer[0] = 10;
 								} else if ( (x == npacketsmissed - 2) && !is_last ) {
-									postbuffer = packetPreprocessor.fillEEGBuffer(bbb, 5, eegdata);
+									postbuffer = packetPreprocessor.fillEEGBuffer(unpacked, 5, eegdata);
 									postbuffer[0] = 10;
 								} else if ( (x == npacketsmissed - 3) && !is_last ) {
-									postbuffer = packetPreprocessor.fillEEGBuffer(bbb, 4, eegdata);
+									postbuffer = packetPreprocessor.fillEEGBuffer(unpacked, 4, eegdata);
 									postbuffer[0] = 10;
 								} else if ( (x == npacketsmissed - 4) && !is_last ) {
-									postbuffer = packetPreprocessor.fillEEGBuffer(bbb, 3, eegdata);
+									postbuffer = packetPreprocessor.fillEEGBuffer(unpacked, 3, eegdata);
 									postbuffer[0] = 10;
 								} else if ( (x == npacketsmissed - 5) && !is_last ) {
-									postbuffer = packetPreprocessor.fillEEGBuffer(bbb, 2, eegdata);
+									postbuffer = packetPreprocessor.fillEEGBuffer(unpacked, 2, eegdata);
 									postbuffer[0] = 10;
 								} else if ( (x == npacketsmissed - 6) && !is_last ) {
-									postbuffer = packetPreprocessor.fillEEGBuffer(bbb, 1, eegdata);
+									postbuffer = packetPreprocessor.fillEEGBuffer(unpacked, 1, eegdata);
 									postbuffer[0] = 10;
 								} else if ( (x == npacketsmissed - 7) && !is_last ) {
-									postbuffer = packetPreprocessor.fillEEGBuffer(bbb, 0, eegdata);
+									postbuffer = packetPreprocessor.fillEEGBuffer(unpacked, 0, eegdata);
 									postbuffer[0] = 10;
 								} else {
-									postbuffer = packetPreprocessor.interpolate(plast, bbb, x, npacketsmissed);
+									postbuffer = packetPreprocessor.interpolate(plast, unpacked, x, npacketsmissed);
 									postbuffer[0] = 11;
 	
 								}
@@ -510,24 +510,24 @@ namespace BrabeZa {
 								}
 								fps++;
 								
-								string sbbb = BitConverter.ToString(postbuffer);
+								string strPostbuffer = BitConverter.ToString(postbuffer);
 								string packetlengthHex = "D" + cnt.ToString("X2");
-								string outputstream = packetlengthHex + "." + sbbb;
+								string outputstream = packetlengthHex + "." + strPostbuffer;
 								BroadcastOutput(outputstream);
 								BroadcastNeuroServerOutput(ns.GetNeuroServerOutput(postbuffer));
 							}
 
 						} else {
 							fps++;
-							packetPreprocessor.pushPacket(bbb);
-							string strPacket = BitConverter.ToString(bbb);
+							packetPreprocessor.pushPacket(unpacked);
+							string strPacket = BitConverter.ToString(unpacked);
 							string packetlengthHex = "D" + npacketsmissed.ToString("X2");
 							string outputstream = packetlengthHex + "." + strPacket;
 							
 							BroadcastOutput(outputstream);
-							BroadcastNeuroServerOutput(ns.GetNeuroServerOutput(bbb));
+							BroadcastNeuroServerOutput(ns.GetNeuroServerOutput(unpacked));
 						}
-						previous_buffer_string = BitConverter.ToString(bbb);
+						previous_buffer_string = BitConverter.ToString(unpacked);
 					
 					} else {
 						Console.WriteLine("Strange packet type received: " + realPacketSize.ToString());
@@ -827,13 +827,13 @@ namespace BrabeZa {
 		    		RetriableMessage l = msg[i];
 		    		if (l.retries == -1) {
 						if (livemode) {
-							string sss = "LIVEMODE_NACKBYTES " + l.id.ToString();
-							BroadcastOutput( sss );
-							Console.WriteLine(sss);
+							string nackLine = "LIVEMODE_NACKBYTES " + l.id.ToString();
+							BroadcastOutput( nackLine );
+							Console.WriteLine(nackLine);
 						} else {
-							string sss = "IDLEMODE_NACKBYTES " + l.id.ToString();
-							BroadcastOutput( sss );
-							Console.WriteLine(sss);
+							string nackLine = "IDLEMODE_NACKBYTES " + l.id.ToString();
+							BroadcastOutput( nackLine );
+							Console.WriteLine(nackLine);
 						}
 						msg.RemoveAt(i);
 		    		}
@@ -990,14 +990,14 @@ namespace BrabeZa {
          
     		NatDevice device = null;
         nd.DiscoverDeviceAsync(PortMapper.Upnp, cts)
-        	.ContinueWith((tt) => {
-                device = tt.Result;
+        	.ContinueWith((discovery) => {
+                device = discovery.Result;
                 Console.WriteLine(device.ToString());
                 return device.GetAllMappingsAsync();
             })
-            .ContinueWith((ttt) =>
+            .ContinueWith((mappings) =>
             {
-                foreach (Mapping m in ttt.Result.Result) {
+                foreach (Mapping m in mappings.Result.Result) {
                 	
                    	if (m.Description.Contains("HypnoServer")) {
                    		device.DeletePortMapAsync(m);
@@ -1016,12 +1016,12 @@ namespace BrabeZa {
          
          NatDevice device = null;
          nd.DiscoverDeviceAsync(PortMapper.Upnp, cts)
-             .ContinueWith((tt) => {
-                 device = tt.Result;
+             .ContinueWith((discovery) => {
+                 device = discovery.Result;
                  Console.WriteLine(device.ToString());
                  return device.GetAllMappingsAsync();
              })
-             .ContinueWith((ttt) =>
+             .ContinueWith((mappings) =>
                  {
                      
                      foreach (string sport in ports) {

@@ -83,10 +83,10 @@ namespace BrabeZa
         /// vid and pid are hex strings. The constructor starts the read thread at once, and the
         /// thread idles until BeginAsyncRead is called.
         /// </summary>
-        public USBHIDLink(string vid, string pid, Context x, UsbManager usbm)
+        public USBHIDLink(string vid, string pid, Context context, UsbManager usbm)
         {
             usbManager = usbm;
-            context = x;
+            this.context = context;
 
             reportSize = 41;
 

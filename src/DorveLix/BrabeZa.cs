@@ -136,7 +136,7 @@ namespace DorveLix
 
             var ver = Android.OS.Build.VERSION.SdkInt;
 
-            String tickr = "BrabeZa started.";
+            String ticker = "BrabeZa started.";
 
             // Find the right picture.
             
@@ -175,7 +175,7 @@ namespace DorveLix
 
             if (ver < Android.OS.BuildVersionCodes.Honeycomb)
             {
-                mNotification = new Android.App.Notification(icon, tickr, 123L);
+                mNotification = new Android.App.Notification(icon, ticker, 123L);
                 mNotification.ContentView = mRemoteViews;
                 mNotification.ContentIntent = notificationIntent;
                 // NoClear keeps the user from swiping away the notification of a running service.
@@ -189,7 +189,7 @@ namespace DorveLix
                 SetAutoCancel(false).SetOngoing(true).
                 SetContentIntent(notificationIntent).
                 SetContent(mRemoteViews).
-                SetTicker(tickr);
+                SetTicker(ticker);
                 return mBuilder.Build();
             }
             return null;

@@ -104,14 +104,14 @@ namespace DorveLix
             // Port result views must be named "port" plus the number, for example port8080. A port
             // without such a view gives id 0 and a null view.
             int resID = Resources.GetIdentifier("port" + port,"id",PackageName);
-            TextView tmprtv = FindViewById<TextView>(resID);
+            TextView portView = FindViewById<TextView>(resID);
             Color portColor = new Color(255, 0, 0);
             if (result)
             {
                 portColor = new Color(0, 255, 0);
             }
             // Results may arrive off the UI thread, so the colour change is posted to it.
-            RunOnUiThread(() => tmprtv.SetBackgroundColor(portColor));
+            RunOnUiThread(() => portView.SetBackgroundColor(portColor));
         }
 
         private void RNCView_UpdateButtons(bool isConnected)
@@ -214,11 +214,11 @@ namespace DorveLix
             Button connectButton = FindViewById<Button>(Resource.Id.ConnectButton);
             Button disconnectButton = FindViewById<Button>(Resource.Id.DisconnectButton);
 
-            EditText et1 = FindViewById<EditText>(Resource.Id.ip);
-            EditText et2 = FindViewById<EditText>(Resource.Id.port);
+            EditText ipText = FindViewById<EditText>(Resource.Id.ip);
+            EditText portText = FindViewById<EditText>(Resource.Id.port);
 
-            et1.Enabled = !isConnected;
-            et2.Enabled = !isConnected;
+            ipText.Enabled = !isConnected;
+            portText.Enabled = !isConnected;
 
             SetButtonEnabled(connectButton, !isConnected);
             SetButtonEnabled(disconnectButton, isConnected);
@@ -235,8 +235,8 @@ namespace DorveLix
             Button connectButton = FindViewById<Button>(Resource.Id.ConnectButton);
             Button disconnectButton = FindViewById<Button>(Resource.Id.DisconnectButton);
 
-            EditText et1 = FindViewById<EditText>(Resource.Id.ip);
-            EditText et2 = FindViewById<EditText>(Resource.Id.port);
+            EditText ipText = FindViewById<EditText>(Resource.Id.ip);
+            EditText portText = FindViewById<EditText>(Resource.Id.port);
 
             MNCView_UpdateButtons (isConnected);
 
@@ -248,7 +248,7 @@ namespace DorveLix
 
                 // Produces "-o=host:port", which OnStartCommand splits on ':'. An IPv6 literal
                 // would split wrongly.
-                String args = "-o=" + et1.Text + ":" + et2.Text;
+                String args = "-o=" + ipText.Text + ":" + portText.Text;
 
                 brabeZaIntent.PutExtra("args", args);
 
@@ -257,8 +257,8 @@ namespace DorveLix
 
                 Globals.isListenerMode = false;
 
-                Globals.MakeNetworkCall_IP = et1.Text;
-                Globals.MakeNetworkCall_Port = et2.Text;
+                Globals.MakeNetworkCall_IP = ipText.Text;
+                Globals.MakeNetworkCall_Port = portText.Text;
 
             };
 
@@ -269,8 +269,8 @@ namespace DorveLix
                 MNCView_UpdateButtons(false);
             };
 
-            et1.Text = Globals.MakeNetworkCall_IP;
-            et2.Text = Globals.MakeNetworkCall_Port;
+            ipText.Text = Globals.MakeNetworkCall_IP;
+            portText.Text = Globals.MakeNetworkCall_Port;
 
         }
 

@@ -21,10 +21,10 @@ namespace DorveLix
         // This is static, because the system creates its own instance through the parameterless
         // constructor. That instance reaches the service only through this field.
         internal static BrabeZa theservice = null;
-        public UsbReceiver(BrabeZa hds)
+        public UsbReceiver(BrabeZa service)
             : base()
         {
-            theservice = hds;
+            theservice = service;
 
         }
 

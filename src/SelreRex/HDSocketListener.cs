@@ -93,8 +93,8 @@ namespace SelreRex
             System.Threading.Timer CheckCommIntervalTimer = new System.Threading.Timer(CheckClientCommInterval, null, 15000, 15000);
 
             /* Add data-out polling */
-            Thread thread2 = new Thread(DataOut);
-            thread2.Start();
+            Thread dataOutThread = new Thread(DataOut);
+            dataOutThread.Start();
 
             // Receive returning 0 bytes means the peer closed; that ends the client like a socket
             // error does.
